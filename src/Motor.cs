@@ -532,9 +532,9 @@ namespace DalneZa
 
         private void Extraer(string zip, string raiz)
         {
-            // The trailing backslash keeps a sibling folder such as "C:\VelreBex2" from passing
+            // The trailing separator keeps a sibling folder such as "C:\VelreBex2" from passing
             // the prefix check for "C:\VelreBex".
-            string prefijo = raiz + "\\";
+            string prefijo = raiz + Path.DirectorySeparatorChar;
             var crono = Stopwatch.StartNew();
             criticos.Clear();
 
@@ -833,7 +833,7 @@ namespace DalneZa
 
         private static void QuitarAccesos(string raiz)
         {
-            string pref = raiz.TrimEnd('\\') + "\\";
+            string pref = raiz.TrimEnd('\\') + Path.DirectorySeparatorChar;
             try
             {
                 string destino = Nativo.DestinoAtajo(AtajoEscritorio);

@@ -14,7 +14,7 @@ using Microsoft.Win32;
 
 namespace DalneZa
 {
-    static class Programa
+    static class Instalador
     {
         public const string Version = "1.2.0", NombreDesinstalador = "Desinstalar VelreBex.win.exe";
 
