@@ -237,7 +237,7 @@ namespace DalneZa
         }
 
         // La linea bajo la carpeta: el primer aviso que le toca, o el espacio.
-        private string LineaCarpeta(out bool mala)
+        internal string LineaCarpeta(out bool mala)
         {
             mala = true;
             string escrita = CarpetaEscrita;
