@@ -108,13 +108,17 @@ namespace DalneZa.Pruebas
             Publicar(15);
             File.WriteAllText(Path.Combine(Servidas, "instalador.json"),
                 "{\"aviso_url\": \"https://velrebex.win/aviso\", \"discord\": \"https://discord.gg/prueba\", \"textos\": {\"*\": {\"aviso\": \"Mantenimiento el martes\"}}}");
-            using (var w = new VentanaAbierta())
+            try
             {
-                Assert.True(w.Esperar(v => w.Zona("aviso") != null));
-                Assert.Equal("https://velrebex.win/aviso", Textos.UrlAviso);
-                Assert.Equal("https://discord.gg/prueba", Textos.UrlDiscord);
-                Assert.Equal("Mantenimiento el martes", Textos.Opcional("aviso"));
+                using (var w = new VentanaAbierta())
+                {
+                    Assert.True(w.Esperar(v => w.Zona("aviso") != null));
+                    Assert.Equal("https://velrebex.win/aviso", Textos.UrlAviso);
+                    Assert.Equal("https://discord.gg/prueba", Textos.UrlDiscord);
+                    Assert.Equal("Mantenimiento el martes", Textos.Opcional("aviso"));
+                }
             }
+            finally { File.Delete(Path.Combine(Servidas, "instalador.json")); }
         }
 
         [Fact]
