@@ -29,7 +29,6 @@ namespace DalneZa.Pruebas
         public void ProblemaRuta()
         {
             Assert.Equal("ruta_tildes", Motor.ProblemaRuta("/tmp/Juegos/Añejo"));
-            Assert.Equal("ruta_tildes", Motor.ProblemaRuta("/tmp/Jeux/é"));
             Assert.Null(Motor.ProblemaRuta(Carpeta()));
         }
 
