@@ -488,6 +488,8 @@ namespace DalneZa
                         hr.StatusCode == HttpStatusCode.Gone))
                         throw new ErrorInstalacion("err_red",
                             "version retirada: " + info.Archivo, true);
+                    // The error response holds a pooled connection until it is closed.
+                    if (hr != null) hr.Close();
                     // Progreso y fallo no van juntos: el reloj se ajusta en
                     // funcion de si ha avanzado la descarga.
                     if (pos > justoAntes) parado = 0;

@@ -106,7 +106,12 @@ namespace DalneZa
                 else if (b.StartsWith("/video=")) o.Video = a.Substring(7).Trim('"');
                 else if (b.StartsWith("/escena=")) o.Escena = a.Substring(8).Trim('"');
                 else if (b.StartsWith("/segundos="))
-                    float.TryParse(a.Substring(10), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out o.Segundos);
+                {
+                    // A value that does not parse keeps the default instead of the 0 TryParse writes.
+                    float s;
+                    if (float.TryParse(a.Substring(10), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out s))
+                        o.Segundos = s;
+                }
             }
             // The executable's own name also turns on uninstall mode, so a copy named like
             // NombreDesinstalador uninstalls even without /desinstalar.
