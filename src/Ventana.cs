@@ -465,10 +465,9 @@ namespace DalneZa
             Cabecera(g, Textos.T("eyebrow_listo"), Textos.T("h1a_listo"), Textos.T("h1b_listo"), Textos.F("sub_listo", carpetaFinal));
             Parrafo(g, Textos.T("nota_uac"), Fuente(13, FontStyle.Regular), Gris, new RectangleF(48, 240, 520, 44));
             Boton(g, new RectangleF(48, 300, 300, 64), "btn_jugar", Acento, Fondo, Fuente(24, FontStyle.Bold), Jugar);
-            if (cuentaAtras > 0)
-                Escribir(g, Textos.F("abriendo_en", (int)Math.Ceiling(cuentaAtras)), Fuente(12, FontStyle.Bold), Acento, new RectangleF(48, 372, 300, 20), StringAlignment.Center);
-            else if (cuentaAtras == 0)
-                Escribir(g, Textos.T("abriendo"), Fuente(12, FontStyle.Bold), Acento, new RectangleF(48, 372, 300, 20), StringAlignment.Center);
+            if (cuentaAtras >= 0)
+                Escribir(g, cuentaAtras > 0 ? Textos.F("abriendo_en", (int)Math.Ceiling(cuentaAtras)) : Textos.T("abriendo"),
+                    Fuente(12, FontStyle.Bold), Acento, new RectangleF(48, 372, 300, 20), StringAlignment.Center);
             Boton(g, new RectangleF(48, 410, 200, 44), "btn_cuenta", Panel, Blanco, Fuente(14, FontStyle.Bold), () => AbrirWeb(Textos.UrlRegistro()));
             Boton(g, new RectangleF(258, 410, 150, 44), "btn_cerrar", Panel, Gris, Fuente(14, FontStyle.Bold), Close);
         }
