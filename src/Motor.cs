@@ -685,7 +685,7 @@ namespace DalneZa
         // desinstalador.
         private static void CopiarDesinstalador(string raiz)
         {
-            string quien = Path.Combine(raiz, "Desinstalar VelreBex.win.exe");
+            string quien = Path.Combine(raiz, Instalador.NombreDesinstalador);
             string este = Path.GetFullPath(Application.ExecutablePath);
             // When running from the copy inside the client folder, copying onto itself is skipped.
             if (este.Equals(quien, StringComparison.OrdinalIgnoreCase)) return;
@@ -705,7 +705,7 @@ namespace DalneZa
         private static void CrearAccesos(string raiz, bool escritorio)
         {
             string ejec = Path.Combine(raiz, ExeLauncher);
-            string des = Path.Combine(raiz, "Desinstalar VelreBex.win.exe");
+            string des = Path.Combine(raiz, Instalador.NombreDesinstalador);
 
             // Sin atajo en el escritorio se anota en el registro la ruta del
             // launcher.
@@ -748,7 +748,7 @@ namespace DalneZa
                 k.SetValue("Comments", "VelreBex Season 6 · Play Game");
                 k.SetValue("DisplayIcon", "\"" + Path.Combine(raiz, ExeLauncher) + "\",0");
                 k.SetValue("InstallLocation", raiz);
-                k.SetValue("UninstallString", "\"" + Path.Combine(raiz, "Desinstalar VelreBex.win.exe") +
+                k.SetValue("UninstallString", "\"" + Path.Combine(raiz, Instalador.NombreDesinstalador) +
                     "\" /idioma=" + Textos.Idioma);
                 k.SetValue("URLInfoAbout", "https://juego.example/");
                 k.SetValue("HelpLink", Textos.UrlDiscord);
