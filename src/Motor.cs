@@ -276,9 +276,9 @@ namespace DalneZa
                 ", registrar " + registrar + ")");
             Avisar(new Avance(), true);
 
-            string maldita = ProblemaRuta(raiz);
-            if (maldita != null) throw new ErrorInstalacion(
-                maldita == "ruta_tildes" ? "ruta_tildes" : "err_permiso", raiz, false);
+            string problema = ProblemaRuta(raiz);
+            if (problema != null) throw new ErrorInstalacion(
+                problema == "ruta_tildes" ? "ruta_tildes" : "err_permiso", raiz, false);
 
             try { Directory.CreateDirectory(raiz); }
             catch (Exception ex) { throw new ErrorInstalacion("err_permiso", ex.Message, false); }
@@ -685,12 +685,12 @@ namespace DalneZa
         // desinstalador.
         private static void CopiarDesinstalador(string raiz)
         {
-            string quien = Path.Combine(raiz, Instalador.NombreDesinstalador);
+            string copia = Path.Combine(raiz, Instalador.NombreDesinstalador);
             string este = Path.GetFullPath(Application.ExecutablePath);
             // When running from the copy inside the client folder, copying onto itself is skipped.
-            if (este.Equals(quien, StringComparison.OrdinalIgnoreCase)) return;
-            try { if (File.Exists(quien)) File.SetAttributes(quien, FileAttributes.Normal); } catch { }
-            File.Copy(este, quien, true);
+            if (este.Equals(copia, StringComparison.OrdinalIgnoreCase)) return;
+            try { if (File.Exists(copia)) File.SetAttributes(copia, FileAttributes.Normal); } catch { }
+            File.Copy(este, copia, true);
         }
 
         private static string CarpetaMenu
