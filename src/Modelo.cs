@@ -1,5 +1,3 @@
-using System.Windows.Forms;
-
 namespace DalneZa {
     /// <summary>
     /// The screens the installer can be showing.

@@ -1,10 +1,4 @@
 using System;
-using System.Web;
-using System.IO.Compression;
-using System.Security.Cryptography;
-using System.Windows.Forms;
-using System.Web.Script.Serialization;
-using Microsoft.Win32;
 
 namespace DalneZa
 {

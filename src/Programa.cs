@@ -4,13 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using System.Windows.Forms;
-using System.Runtime.InteropServices;
-using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
-using System.Drawing.Text;
-using System.Collections;
-using System.Web.Script.Serialization;
-using Microsoft.Win32;
 
 namespace DalneZa
 {
