@@ -111,7 +111,7 @@ namespace DalneZa
         }
 
         // Elige el idioma y carga sus textos traducidos.
-        // Prioridad: parámetro --lang (forzado desde fuera) > idioma de la descarga
+        // Prioridad: parámetro /idioma= (forzado desde fuera) > idioma de la descarga
         // (?lang= de instalar.htm, guardado como Zone.Identifier del .exe) > idioma de
         // Windows > inglés.
         public static void Elegir(string forzado)
